@@ -378,39 +378,4 @@ namespace gdi_print
             activefont = new Font(style, (float)fs, fs1);
         }
     }
-    public class SoftFont
-    {
-        public dynamic font;
-        public Dictionary<int, SoftFontChar> chars = new Dictionary<int, SoftFontChar>();
-        public SoftFont(dynamic json)
-        {
-            font = json;
-        }
-    }
-    public class SoftFontChar
-    {
-        public dynamic info;
-        public double width;
-        public int basewidth;
-        public int vheight;
-        public int voffset;
-        public int twipwidth;
-        public int sizex;
-        public int sizey;
-        public int baseline;
-        public string jpegPath;
-        public Image cdata;
-        public SoftFontChar (dynamic json)
-        {
-            info = json;
-            width = json.sizeX;
-            basewidth = json.width;
-            vheight = json.voffset;
-            voffset = json.height;
-            twipwidth = json.twipWidth;
-            sizex = json.sizeX;
-            sizey = json.sizeY;
-            baseline = json.baseline;
-        }
-    }
 }
