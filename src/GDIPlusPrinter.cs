@@ -128,7 +128,6 @@ namespace gdi_print
                 if (pageend && newpage)
                 {
                     evt.HasMorePages = true;
-                    g.Dispose();
                     return;
                 }
             }
