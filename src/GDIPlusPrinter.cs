@@ -373,7 +373,8 @@ namespace gdi_print
             FontStyle fs1 = FontStyle.Regular;
             if (bold) fs1 |= FontStyle.Bold;
             if (italic) fs1 |= FontStyle.Italic;
-            if (strikethru || underline_) fs1 |= FontStyle.Underline;
+            if (strikethru) fs1 |= FontStyle.Strikeout;
+            if (underline_) fs1 |= FontStyle.Underline;
             activefont = new Font(style, (float)fs, fs1);
         }
     }
