@@ -101,6 +101,7 @@ namespace gdi_print
             //process input line by line
             pd.PrintPage +=new PrintPageEventHandler(pd_PrintPage);
             pd.Print();
+            Lines.Close();
         }
 
         private void LoadConfig(int port)
@@ -108,6 +109,7 @@ namespace gdi_print
             var config_json = string.Format("../cfg/{0}.cfg", port);
             var reader = new StreamReader(config_json);
             config = JsonConvert.DeserializeObject(reader.ReadToEnd());
+            reader.Close();
 
             dpiadjust = config.SubForms.GDI.dpiadjust;
             lineheightadjust = config.SubForms.GDI.lineheightadjust;
@@ -162,7 +164,10 @@ namespace gdi_print
 
             if (softfont == -1 || !softfonts.ContainsKey(softfont))
             {
-                g.DrawString(s, activefont, new SolidBrush(activecolor), x, y - (float)(lineheightadjust * activefont.Height));
+                using (var brush = new SolidBrush(activecolor))
+                {
+                    g.DrawString(s, activefont, brush, x, y - (float)(lineheightadjust * activefont.Height));
+                }
             }
             else
             {
@@ -218,7 +223,10 @@ namespace gdi_print
             float width = json["extent-x"] * dpiadjust * ix / 1440;
             float height = json["extent-y"] * dpiadjust * iy / 1440;
 
-            g.DrawImage(new Bitmap(jpg), x, y, width, height);
+            using (var image = new Bitmap(jpg))
+            {
+                g.DrawImage(image, x, y, width, height);
+            }
         }
         
         void start_block(dynamic json)
@@ -299,7 +307,10 @@ namespace gdi_print
             float ljy = (float)(json["axis-y"] + lpoy + blocky) * 100 / 1440;
             float width = (float)json["extent-x"] * 100 / 1440;
             float height = (float)json["extent-y"] * 100 / 1440;
-            g.FillRectangle(new SolidBrush(activecolor), ljx, ljy, width, height);
+            using (var brush = new SolidBrush(activecolor))
+            {
+                g.FillRectangle(brush, ljx, ljy, width, height);
+            }
         }
 
         void copies(dynamic json)
