@@ -14,10 +14,10 @@ namespace gdi_print
         { 
             Console.WriteLine();
             string jobjson = args[0];
-            // The copy count is read from the third argument, not the second; args[1] is never
+            // The settings number is read from the third argument, not the second; args[1] is never
             // read, so at least three arguments must be given or this throws.
-            int numcopies = int.Parse(args[2]);
-            GDIPlusPrinter g = new GDIPlusPrinter(jobjson,numcopies);
+            int port = int.Parse(args[2]);
+            GDIPlusPrinter g = new GDIPlusPrinter(jobjson,port);
             
         }
     }
