@@ -357,7 +357,7 @@ namespace gdi_print
             BitArray bits = new BitArray(new int[] { fa });
             bool fixedpitch = bits[0];
             bool bold = bits[1];
-            bool PaletleColor = bits[2];
+            bool paletteColor = bits[2];
             bool italic = bits[3];
             bool redChannel = bits[4];
             bool greenChannel = bits[5];
@@ -368,25 +368,25 @@ namespace gdi_print
             bool linefeed = bits[10];
             bool slashzero = bits[11];
             bool intercharspace = bits[12];
-            string style;
+            string fontname;
             if (fontid == 3)
             {
-                style = "OCR-B 10 BT";
+                fontname = "OCR-B 10 BT";
             }
             else if (fontid == 19)
             {
-                style = "OCRA";
+                fontname = "OCRA";
             }
             else
             {
-                style = (alt || fixedpitch) ? "Courier" : "Arial";
+                fontname = (alt || fixedpitch) ? "Courier" : "Arial";
             }
-            FontStyle fs1 = FontStyle.Regular;
-            if (bold) fs1 |= FontStyle.Bold;
-            if (italic) fs1 |= FontStyle.Italic;
-            if (strikethru) fs1 |= FontStyle.Strikeout;
-            if (underline_) fs1 |= FontStyle.Underline;
-            activefont = new Font(style, (float)fs, fs1);
+            FontStyle fontstyle = FontStyle.Regular;
+            if (bold) fontstyle |= FontStyle.Bold;
+            if (italic) fontstyle |= FontStyle.Italic;
+            if (strikethru) fontstyle |= FontStyle.Strikeout;
+            if (underline_) fontstyle |= FontStyle.Underline;
+            activefont = new Font(fontname, (float)fs, fontstyle);
         }
     }
 }
