@@ -174,13 +174,12 @@ namespace gdi_print
                 foreach (char c in s)
                 {
                     {
-                        float x_f = x;
                         float y_f = y;
                         SoftFontChar cr = softfonts[softfont].chars[c];
                         y_f -= cr.baseline * dpiadjust / 1440.0f;
                         float w = cr.sizex * dpiadjust / 1440.0f;
                         float h = cr.sizey * dpiadjust / 1440.0f;
-                        g.DrawImage(cr.cdata, x_f, y_f, w, h);
+                        g.DrawImage(cr.cdata, x, y_f, w, h);
                         curx += cr.twipwidth;
                     }
                 }
@@ -343,8 +342,7 @@ namespace gdi_print
 
         void rotate_page(dynamic json)
         {
-            int degrees = json.degrees;
-            rotate_ = degrees;
+            rotate_ = json.degrees;
         }
 
         void select_font(dynamic json)
@@ -386,7 +384,7 @@ namespace gdi_print
             if (italic) fontstyle |= FontStyle.Italic;
             if (strikethru) fontstyle |= FontStyle.Strikeout;
             if (underline_) fontstyle |= FontStyle.Underline;
-            activefont = new Font(fontname, (float)fs, fontstyle);
+            activefont = new Font(fontname, fs, fontstyle);
         }
     }
 }
